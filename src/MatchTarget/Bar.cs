@@ -47,15 +47,15 @@ namespace MatchTarget
         #endregion
 
         /// <summary>
-        /// What is currently displayed, resolving Auto. Network and Rounds matches fall back
-        /// to the corner counter.
+        /// What is currently displayed. Network and Rounds matches fall back from the bar to the
+        /// corner counter.
         /// </summary>
         public static WinDisplay Shown
         {
             get
             {
                 WinDisplay mode = Plugin.Display.Value;
-                return mode == WinDisplay.Auto && (MatchmakingHandler.IsNetworkMatch || SFQoL.Compat.RoundsMatch)
+                return mode == WinDisplay.Bar && (MatchmakingHandler.IsNetworkMatch || SFQoL.Compat.RoundsMatch)
                     ? WinDisplay.Corners
                     : mode;
             }
@@ -92,9 +92,9 @@ namespace MatchTarget
             }
 
             ControllerHandler ch = ControllerHandler.Instance;
-            // Only an Auto that stayed Auto shows the bar; Auto resolves to Corners for network
-            // and Rounds matches, and any other explicit mode leaves it hidden.
-            bool run = shown == WinDisplay.Auto && counter != null && !GameManager.stillInMenu
+            // Only a Bar that stayed Bar shows the bar; Bar resolves to Corners for network and
+            // Rounds matches, and any other mode leaves it hidden.
+            bool run = shown == WinDisplay.Bar && counter != null && !GameManager.stillInMenu
                 && ch != null && !PauseManager.isPaused;
 
             // Fades to 30% while a player is behind it and to nothing when not running; at 5 per

@@ -141,5 +141,12 @@ namespace MatchTarget
             var label = row.GetComponentInChildren<TextMeshProUGUI>(true);
             if (label != null) label.text = Labels[i];
         }
+
+        public static void RefreshTeams()
+        {
+            if (teamsRow == null) return;
+            var label = teamsRow.GetComponentInChildren<TextMeshProUGUI>(true);
+            if (label != null) label.text = TeamLabels[Plugin.Teams.Value ? 1 : 0];
+        }
     }
 }
