@@ -50,6 +50,7 @@ public class GameManager : MonoBehaviour
     {
         stillInMenu = false;
         map = 0;
+        GetComponent<PauseManager>().CloseOptions();
         FindObjectOfType<WinCounterUI>().ToggleWinCounterVisibility(true);
         NextMap();
     }
@@ -235,6 +236,11 @@ public class PauseManager : MonoBehaviour
         wins.gameObject.AddComponent<SelectMe>();
         Scenes.Link(music, wins);
         Scenes.Link(wins, shake);
+    }
+
+    public void CloseOptions()
+    {
+        if (options != null) options.SetActive(false);
     }
 }
 

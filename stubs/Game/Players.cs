@@ -100,6 +100,7 @@ public class ControllerHandler : MonoBehaviour
     private void Spawn(InputDevice device, bool useKeyboard, bool ai)
     {
         int id = players.Count;
+        if (id >= colors.Length) return;
         var go = new GameObject("Player " + (id + 1)) { layer = 8 + id };
         Controller c = go.AddComponent<Controller>();
         c.playerID = id;
