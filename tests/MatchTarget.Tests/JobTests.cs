@@ -118,6 +118,8 @@ namespace MatchTarget.Tests
         public void ScoreBar_ShowsEachPlayersWinsTrackAndTheLeadersCrown()
         {
             Controller[] p = StartMatch(3);
+            Host.Run(1f);
+            Assert.False(BarRoot().Find("Crown").GetComponent<Image>().enabled);
             Round(p[1]);
             RectTransform bar = BarRoot();
             Assert.Equal(1f, bar.GetComponent<CanvasGroup>().alpha);
