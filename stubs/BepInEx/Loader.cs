@@ -25,7 +25,6 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata;
         public BaseUnityPlugin Instance;
     }
 
@@ -62,7 +61,7 @@ namespace BepInEx.Bootstrap
             {
                 var meta = t.GetCustomAttribute<BepInPlugin>();
                 if (meta == null || t.IsAbstract || !typeof(BaseUnityPlugin).IsAssignableFrom(t)) continue;
-                var info = new PluginInfo { Metadata = meta };
+                var info = new PluginInfo();
                 PluginInfos[meta.GUID] = info;
                 info.Instance = (BaseUnityPlugin)ManagerObject.AddComponent(t);
             }

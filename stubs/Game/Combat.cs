@@ -33,18 +33,16 @@ public class HealthHandler : MonoBehaviour
 
 public class BodyPart : MonoBehaviour
 {
-    public float multiplier = 1f;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void TakeDamage(float damage, Controller damager)
     {
-        HealthHandler.Hit(gameObject, damage * multiplier, damager, DamageType.Punch);
+        HealthHandler.Hit(gameObject, damage, damager, DamageType.Punch);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void TakeDamageWithParticle(float damage, Vector3 position, Controller damager)
     {
-        HealthHandler.Hit(gameObject, damage * multiplier, damager, DamageType.Punch);
+        HealthHandler.Hit(gameObject, damage, damager, DamageType.Punch);
     }
 }
 
