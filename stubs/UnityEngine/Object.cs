@@ -238,7 +238,7 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         [NonSerialized] internal bool awoken, started;
-        private static readonly Dictionary<string, MethodInfo> messages = new Dictionary<string, MethodInfo>();
+        private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
 
         internal void WakeIfActive()
         {
@@ -249,7 +249,7 @@ namespace UnityEngine
 
         internal void Send(string message)
         {
-            string key = GetType().FullName + "." + message;
+            var key = (GetType(), message);
             MethodInfo m;
             if (!messages.TryGetValue(key, out m))
             {
