@@ -22,6 +22,11 @@ namespace MatchTarget.Tests
             return Resources.FindObjectsOfTypeAll<RectTransform>().Single(r => r.name == "Bar" && r.parent != null && r.parent.name == "MatchTargetBar");
         }
 
+        internal static RectTransform Banner()
+        {
+            return Resources.FindObjectsOfTypeAll<RectTransform>().Single(r => r.name == "Banner");
+        }
+
         internal static TextMeshProUGUI[] Corners()
         {
             return Private<TextMeshProUGUI[]>(UnityEngine.Object.FindObjectOfType<WinCounterUI>(), "mPlayerWinTexts");
@@ -75,7 +80,7 @@ namespace MatchTarget.Tests
             Punch(p[0], p[1]);
             Host.Run(1f);
             Assert.Contains("P2 wins the match.", Log);
-            RectTransform banner = Resources.FindObjectsOfTypeAll<RectTransform>().Single(r => r.name == "Banner");
+            RectTransform banner = Banner();
             TextMeshProUGUI title = banner.Find("Title").GetComponent<TextMeshProUGUI>();
             Assert.Equal("P2 WINS THE MATCH", title.text);
             Assert.Equal(Body(p[1]).color, title.color);
@@ -328,7 +333,7 @@ namespace MatchTarget.Tests
             Punch(p[2], p[1]);
             Punch(p[3], p[1]);
             Host.Run(0.5f);
-            Assert.Equal("TEAM YELLOW WINS", Resources.FindObjectsOfTypeAll<RectTransform>().Single(r => r.name == "Banner").Find("Title").GetComponent<TextMeshProUGUI>().text);
+            Assert.Equal("TEAM YELLOW WINS", Banner().Find("Title").GetComponent<TextMeshProUGUI>().text);
             Assert.Contains("Team YELLOW wins the match.", Log);
         }
 

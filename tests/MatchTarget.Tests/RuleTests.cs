@@ -85,7 +85,7 @@ namespace MatchTarget.Tests
             Punch(p[1], p[0]);
             PauseManager.isPaused = true;
             Host.Run(3f);
-            Assert.Equal(0f, Resources.FindObjectsOfTypeAll<RectTransform>().Single(r => r.name == "Banner").GetComponent<CanvasGroup>().alpha);
+            Assert.Equal(0f, Banner().GetComponent<CanvasGroup>().alpha);
             PauseManager.isPaused = false;
             Host.Run(4.8f);
             Assert.False(GameManager.stillInMenu);
