@@ -319,7 +319,7 @@ namespace MatchTarget
         {
             // The canvas is built on first use and again whenever a scene change has destroyed it.
             canvas = SFQoL.Ui.MakeCanvas("MatchTargetCanvas", 7);
-            au = gameObject.AddComponent<AudioSource>();
+            if (au == null) au = gameObject.AddComponent<AudioSource>();
             au.playOnAwake = false;
 
             banner = SFQoL.Ui.Rect(canvas.transform, "Banner");

@@ -51,7 +51,7 @@ namespace MatchTarget
         // this instance or to destroyed ones are removed.
         private static void Postfix(GameManager __instance, LoadSceneMode mode)
         {
-            // Frees assets left over from the previous map once a single-mode load completes.
+            // Frees assets left over from the previous match once the next map's additive load completes.
             if (mode == LoadSceneMode.Additive && Match.FreeOnMap && __instance != null)
             {
                 Match.FreeOnMap = false;

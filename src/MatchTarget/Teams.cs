@@ -289,8 +289,8 @@ namespace MatchTarget
             Teams.Reflected = false;
             if (!Plugin.Teams.Value) return;
             var c = causer(__instance);
-            // A ricochet by the shooter's own teammate does not count as a deflection.
-            Teams.Reflected = c != null && !Teams.Mates(c, __instance.damager);
+            // A ricochet by the shooter or the shooter's own teammate does not count as a deflection.
+            Teams.Reflected = c != null && c != __instance.damager && !Teams.Mates(c, __instance.damager);
         }
         private static Exception Finalizer(Exception __exception) { Teams.Reflected = false; return __exception; }
     }

@@ -294,6 +294,9 @@ namespace MatchTarget.Tests
             Assert.True(Dead(p[2]));
             var bullet = new GameObject("Bullet", typeof(ProjectileCollision)).GetComponent<ProjectileCollision>();
             bullet.damager = p[0];
+            bullet.Deflect(p[0]);
+            bullet.HitObject(p[1].gameObject);
+            Assert.False(Dead(p[1]));
             bullet.Deflect(p[3]);
             bullet.HitObject(p[1].gameObject);
             Assert.True(Dead(p[1]));
