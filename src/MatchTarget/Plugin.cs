@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace MatchTarget
 {
-    [BepInEx.BepInPlugin("stickfight.matchtarget", "First To N", "1.1.0")]
+    [BepInEx.BepInPlugin(Guid, Name, Version)]
     public class Plugin : BepInEx.BaseUnityPlugin
     {
         public const string Guid = "stickfight.matchtarget";
@@ -21,7 +21,7 @@ namespace MatchTarget
         }
 
         private const string Endless = "Endless";
-        private static readonly string[] Targets = { "3", "5", "10", "20", "50", "100", "Endless" };
+        private static readonly string[] Targets = { "3", "5", "10", "20", "50", "100", Endless };
 
         private void Awake()
         {

@@ -43,7 +43,7 @@ namespace MatchTarget
         /// Cached tinted copies indexed by team family and shade, so families must stay below 5 and
         /// shades below 2.
         /// </summary>
-        private readonly Material[,] mats = new Material[5, 2];
+        private readonly Material[,] mats = new Material[TeamPalette.Families, 2];
         private bool wasOn;
 
         private static readonly FieldInfo lineStartMat   = AccessTools.Field(typeof(SetLinePositions), "startMat");
@@ -103,7 +103,7 @@ namespace MatchTarget
             if (mats[f, shade] == null && ch.colors.Length > 0)
             {
                 var m = new Material(ch.colors[0]);
-                m.name = "First To N " + TeamPalette.Names[f] + " " + shade;
+                m.name = Plugin.Name + " " + TeamPalette.Names[f] + " " + shade;
                 m.color = TeamPalette.Shade(f, shade);
                 // Without this flag Unity could unload the copies while no renderer uses them.
                 m.hideFlags = HideFlags.DontUnloadUnusedAsset;    // keep copies when unused assets are unloaded
