@@ -275,11 +275,11 @@ namespace MatchTarget
         void ShowBanner(Controller winner, int team, GameManager gm)
         {
             if (canvas == null) Build();
-            var team_colour = team >= 0 ? Teams.Colour(team) : SFQoL.Ui.PlayerColor(winner);
+            var colour = team >= 0 ? Teams.Colour(team) : SFQoL.Ui.PlayerColor(winner);
             bannerTitle.text = team >= 0 ? "TEAM " + Teams.Name(team) + " WINS" : "P" + (winner.playerID + 1) + " WINS THE MATCH";
-            bannerTitle.color = team_colour;
+            bannerTitle.color = colour;
             bannerSub.text = "FIRST TO " + Target;
-            bannerBar.color = team_colour;
+            bannerBar.color = colour;
             bannerAt = Time.unscaledTime;
             if (gm.winClips != null && gm.winClips.Length > 0)
                 au.PlayOneShot(gm.winClips[UnityEngine.Random.Range(0, gm.winClips.Length)]);

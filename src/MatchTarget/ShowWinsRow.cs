@@ -6,7 +6,7 @@ using UnityEngine.UI;
 namespace MatchTarget
 {
     [HarmonyPatch(typeof(OptionsButton))]
-    internal static partial class ShowWinsRow
+    internal static class ShowWinsRow
     {
         private static readonly string[] Labels = { "BAR", "CORNERS", "OFF" };
         private static readonly string[] TeamLabels = { "OFF", "ON" };
@@ -17,7 +17,7 @@ namespace MatchTarget
         /// The Show Wins row is recognised by its parent's name, so a cloned row keeps matching
         /// unless it is checked as the teams row first.
         /// </summary>
-        private static bool Is(OptionsButton b) =>
+        private static bool IsShowWins(OptionsButton b) =>
             b != null && b.transform.parent != null && b.transform.parent.name == "Show Wins";
 
         private static bool IsTeams(OptionsButton b) => b != null && b == teamsRow;
@@ -25,14 +25,14 @@ namespace MatchTarget
         [HarmonyPostfix, HarmonyPatch("Start")]
         private static void AfterStart(OptionsButton __instance)
         {
-            // Checked before Is, because the clone sits under a parent that is not named "Show
-            // Wins" but still runs this Start.
+            // Checked before IsShowWins, because the clone sits under a parent that is not named
+            // "Show Wins" but still runs this Start.
             if (IsTeams(__instance))
             {
                 RefreshTeams();
                 return;
             }
-            if (!Is(__instance)) return;
+            if (!IsShowWins(__instance)) return;
             row = __instance;
             // A copy, so nothing that writes into values can alter Labels.
             __instance.values = (string[])Labels.Clone();
@@ -47,14 +47,14 @@ namespace MatchTarget
         {
             // Both directions flip the setting, since there are only two values.
             if (IsTeams(__instance)) return ToggleTeams();
-            return !Is(__instance) || Step(1);
+            return !IsShowWins(__instance) || Step(1);
         }
 
         [HarmonyPrefix, HarmonyPatch("MoveIndexLeft")]
         private static bool BeforeLeft(OptionsButton __instance)
         {
             if (IsTeams(__instance)) return ToggleTeams();
-            return !Is(__instance) || Step(-1);
+            return !IsShowWins(__instance) || Step(-1);
         }
 
         private static bool ToggleTeams()
